@@ -1,8 +1,8 @@
 namespace Proxy.Mono.Master.CommonMaster
 {
     /// <summary>
-    /// Reports the credentials the user entered, whether to keep them, and whether expired
-    /// certificates may be accepted.
+    /// Reports whether the user chose to continue, the credentials entered, and whether to save
+    /// them permanently.
     /// </summary>
-    public delegate void CredentialsAcknowledgedHandler(bool saveCredentials, string username, string password, bool acceptExpiredCertificates);
+    public delegate void CredentialsAcknowledgedHandler(bool continueConnect, string username, string password, bool savePermanently);
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Proxy.Mono.ClientSDK.PrxRC;
+using Proxy.Mono.ClientSDK.EvvorioRC;
 using Proxy.Mono.Transport.Security;
 
 namespace Proxy.Mono.Master.CommonMaster
@@ -210,6 +210,6 @@ namespace Proxy.Mono.Master.CommonMaster
         /// progress display.
         /// </summary>
         void ShowProgress(string title, string detail, string busyText, bool canCancel = true);
-        void ShowHostMessage(string message, bool cancelled, bool suppressed, bool hideSendTypeVisible, string hideSendType);
+        void ShowHostMessage(string title, bool allowOk, bool allowDisconnect, bool waitForConnection, string message);
     }
 }

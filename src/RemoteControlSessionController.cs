@@ -338,7 +338,7 @@ namespace Proxy.Mono.Master.CommonMaster
             initSettingsApplied = false;
             currentState = ConnectState.Connecting;
             lastReceivedErrorCode = 0;
-            if (sessionInfo.ItemType == RemoteControlSessionInfo.ItemTypeEnum.ManagedSystem)
+            if (sessionInfo.ItemType == RemoteControlSessionInfo.ItemTypeEnum.Host)
             {
                 this._rcSession.ViewOnly = sessionInfo.ViewOnly;
                 this._rcScreen.PlaybackMode = false;

@@ -473,6 +473,6 @@ namespace Proxy.Mono.Master.CommonMaster
         private string supportedAuthMethods;
         private Dictionary<string, string> pimSignonInfo;
         //Add Transport Peer client info
-        public Proxy.Mono.Transport.PrxNetClient.PeerConnectionInfo Peer;
+        public Proxy.Mono.Transport.EvvorioNetClient.PeerConnectionInfo Peer;
     }
 }

@@ -226,9 +226,11 @@ namespace Proxy.Mono.Master.CommonMaster
 
 
                 int hostcaps = -1; //Set debug value, could be neg
-                // TryParse sets the value to 0 when it fails, so the -1 above is overwritten; a
-                // missing or bad hostcaps gives 0, which means view-only.
-                int.TryParse(hostCaps, out hostcaps);
+                // A missing or bad hostcaps keeps the -1 (every capability), as the other
+                // CreateOrFind does.
+                int parsedCaps;
+                if (int.TryParse(hostCaps, out parsedCaps))
+                    hostcaps = parsedCaps;
 
 
                 // Add the session to the list of known sessions
@@ -562,6 +564,10 @@ namespace Proxy.Mono.Master.CommonMaster
             if (null != ItemsRemoved)
                 ItemsRemoved(this, itemsRemoved);
         }
+
+        // private stuff
+        private Dictionary<string, RemoteControlSessionInfo> sessionList;
+        private string configurationKey;
 
         // Sorts session keys by last connect time, most recent first
         private class RemoteControlSessionSortByLastConnectComparer : IComparer<string>
