@@ -26,7 +26,7 @@ namespace Proxy.Mono.StandIn
         /// </summary>
         public static StandInGateway Register(string address, int port, bool certificateTrusted)
         {
-            StandInGateway gateway = new StandInGateway(address, port, certificateTrusted);
+            StandInGateway gateway = new StandInGateway(address, certificateTrusted);
             lock (gateways)
             {
                 gateways[Key(address, port)] = gateway;
@@ -55,15 +55,13 @@ namespace Proxy.Mono.StandIn
             }
         }
 
-        private StandInGateway(string address, int port, bool certificateTrusted)
+        private StandInGateway(string address, bool certificateTrusted)
         {
             Address = address;
-            Port = port;
             CertificateTrusted = certificateTrusted;
         }
 
         public string Address { get; private set; }
-        public int Port { get; private set; }
         public bool CertificateTrusted { get; private set; }
 
         /// <summary>
