@@ -13,7 +13,7 @@ namespace Proxy.Mono.Utility.PrxConfig
         /// The store in use; by default a file in the user's application-data folder.
         /// </summary>
         public static ConfigurationHandler Handler = new ConfigurationHandler(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CommonMaster", "configuration.xml"));
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "CommonMaster", "configuration.xml"));
     }
 
     public class ConfigurationHandler
