@@ -90,8 +90,8 @@ namespace Proxy.Mono.Master.CommonMaster
         }
 
         /// <summary>
-        /// Creates the view, fills in the credentials and starts connecting. Any failure here is
-        /// shown on the error screen with a reconnect option.
+        /// Creates the view, fills in the credentials and starts connecting. Any failure once the
+        /// view exists is shown on the error screen with a reconnect option; one before goes to the caller.
         /// </summary>
         public void Connect()
         {
@@ -136,6 +136,8 @@ namespace Proxy.Mono.Master.CommonMaster
             }
             catch (Exception Exc)
             {
+                if (_rcScreen == null)
+                    throw;
                 _rcScreen.ShowErrorWithReconnect(Exc);
             }
         }
@@ -1000,6 +1002,11 @@ namespace Proxy.Mono.Master.CommonMaster
                 _rcScreen.RequestBlankHostScreen -= OnRemoteControlScreenRequestBlankHostScreen;
                 _rcScreen.RequestImmediateReconnect -= OnRemoteControlScreenRequestImmediateReconnect;
                 _rcScreen.RequestQuitReconnect -= OnRemoteControlScreenRequestQuitReconnect;
+                _rcScreen.RequestGetClipboard -= OnRemoteControlScreenRequestGetClipboard;
+                _rcScreen.RequestPutClipboard -= OnRemoteControlScreenRequestPutClipboard;
+                _rcScreen.RequestAutoShareClipboard -= OnRemoteControlScreenRequestAutoShareClipboard;
+                // A running reconnect countdown ends with the view.
+                autoReconnectTaskCancellationTokenSource?.Cancel();
                 // After this, ExecIfValidScreen skips every screen update; when containerActive is
                 // false, OnSessionDisconnected notifies the owner instead of reconnecting.
                 _rcScreen = null;
@@ -1094,11 +1101,11 @@ namespace Proxy.Mono.Master.CommonMaster
             autoReconnectTask = new Task(() => {
                 for (var i = 15;i > 0 && !autoReconnectTaskCancellationTokenSource.IsCancellationRequested && !reconnectImmediately; --i)
                 {
-                    _rcScreen.UpdateReconnectProgress("Reconnecting in {0} seconds", i);
+                    _rcScreen?.UpdateReconnectProgress("Reconnecting in {0} seconds", i);
                     autoReconnectTaskCancellationTokenSource.Token.WaitHandle.WaitOne(1000);
                 }
 
-                _rcScreen.DismissErrorWithReconnect();
+                _rcScreen?.DismissErrorWithReconnect();
                 // Throwing through the same token marks the task as Canceled, which is what the
                 // continuation checks before closing the view.
                 if (autoReconnectTaskCancellationTokenSource.IsCancellationRequested)
@@ -1115,7 +1122,7 @@ namespace Proxy.Mono.Master.CommonMaster
             autoReconnectTask.ContinueWith(async delegate (Task obj) {
                 if (obj.IsCanceled)
                 {
-                    _rcScreen.Deactivate();
+                    _rcScreen?.Deactivate();
                 }
                 autoReconnectTaskCancellationTokenSource = null;
                 autoReconnectTask = null;

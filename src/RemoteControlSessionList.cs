@@ -397,8 +397,9 @@ namespace Proxy.Mono.Master.CommonMaster
                 //detach from being notified to us later
                 foreach (RemoteControlSessionInfo rci in removeItems)
                 {
-                    // Items missing from the configuration are unsubscribed and reported as
-                    // removed, but are never taken out of sessionList.
+                    // Items missing from the configuration are taken out of sessionList,
+                    // unsubscribed and reported as removed.
+                    sessionList.Remove(rci.SessionKey);
                     rci.PropertyChange -= RemoteControlSessionInfoPropertyChange;
                 }
 
@@ -458,11 +459,15 @@ namespace Proxy.Mono.Master.CommonMaster
             
             get
             {
-                List<string> valueList = new List<string>(sessionList.Keys);
-                // Sorted newest first by LastConnectTime, and the result is a fresh copy, so
-                // callers can remove sessions while looping over it.
-                valueList.Sort(new RemoteControlSessionSortByLastConnectComparer(sessionList));
-                return valueList;
+                // sync lock, so the copy and the sort do not run while another thread changes the list
+                lock (this.sessionList)
+                {
+                    List<string> valueList = new List<string>(sessionList.Keys);
+                    // Sorted newest first by LastConnectTime, and the result is a fresh copy, so
+                    // callers can remove sessions while looping over it.
+                    valueList.Sort(new RemoteControlSessionSortByLastConnectComparer(sessionList));
+                    return valueList;
+                }
             }
         }
 

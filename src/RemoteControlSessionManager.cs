@@ -14,7 +14,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         //Events
         public event EventHandler RecentListChanged;
-        private EventHandler ActiveListChanged;
+        public event EventHandler ActiveListChanged;
 
         /// <summary>
         /// The active list has no configuration key and exists only in memory; the recent list is

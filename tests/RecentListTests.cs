@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Proxy.Mono.Utility.PrxConfig;
 using Xunit;
 
 namespace Proxy.Mono.Master.CommonMaster.Tests
@@ -39,6 +41,17 @@ namespace Proxy.Mono.Master.CommonMaster.Tests
             GeneralSettings.Instance.MaximumListSize = 1;
             Assert.Equal(new[] { first }, Manager.GetRecentRemoteControlSessions());
             Assert.Equal(new[] { recording }, Manager.GetRecordingSessions());
+
+            // The config editor deletes the recording: the next refreshes drop it once, and saves keep it out.
+            List<Dictionary<string, string>> stored;
+            Global.Handler.GetValue("RecentRemoteControlSessions", out stored);
+            Global.Handler.SetValue("RecentRemoteControlSessions", stored.Where(s => s["key"] != recording).ToList());
+            changes = 0;
+            Open();
+            Open();
+            Assert.Empty(Manager.GetRecordingSessions());
+            Assert.Equal(1, changes);
+            Assert.Empty(new RemoteControlSessionManager().GetRecordingSessions());
         }
     }
 }
