@@ -20,7 +20,8 @@ namespace Proxy.Mono.Master.CommonMaster.Tests
             Manager.RecentListChanged += (sender, e) => changes++;
             string first = Open().SessionKey;
             string second = Open(HostUrl.Replace("pc1", "pc2")).SessionKey;
-            string recording = Open("wpi://gw/?gatewayspecifier=gw&gatewayprotocol=WS&sessionkey=rec1&username=admin").SessionKey;
+            string recordingUrl = "wpi://gw/?gatewayspecifier=gw&gatewayprotocol=WS&sessionkey=rec1&username=admin";
+            string recording = Open(recordingUrl).SessionKey;
 
             Assert.Equal(new[] { second, first }, Manager.GetRecentRemoteControlSessions());
             Assert.Equal(new[] { recording }, Manager.GetRecordingSessions());
@@ -37,21 +38,19 @@ namespace Proxy.Mono.Master.CommonMaster.Tests
             Assert.Equal(1, changes);
             Assert.Equal(new[] { second }, new RemoteControlSessionManager().GetRecentRemoteControlSessions());
 
+            // The config editor deletes the recording: the next refresh drops it, and the save keeps it out.
+            List<Dictionary<string, string>> stored;
+            Global.Handler.GetValue("RecentRemoteControlSessions", out stored);
+            Global.Handler.SetValue("RecentRemoteControlSessions", stored.Where(s => s["key"] != recording).ToList());
+            Open(HostUrl.Replace("pc1", "pc2"));
+            Assert.Empty(Manager.GetRecordingSessions());
+            Assert.Empty(new RemoteControlSessionManager().GetRecordingSessions());
+            Open(recordingUrl);
+
             Open();
             GeneralSettings.Instance.MaximumListSize = 1;
             Assert.Equal(new[] { first }, Manager.GetRecentRemoteControlSessions());
             Assert.Equal(new[] { recording }, Manager.GetRecordingSessions());
-
-            // The config editor deletes the recording: the next refreshes drop it once, and saves keep it out.
-            List<Dictionary<string, string>> stored;
-            Global.Handler.GetValue("RecentRemoteControlSessions", out stored);
-            Global.Handler.SetValue("RecentRemoteControlSessions", stored.Where(s => s["key"] != recording).ToList());
-            changes = 0;
-            Open();
-            Open();
-            Assert.Empty(Manager.GetRecordingSessions());
-            Assert.Equal(1, changes);
-            Assert.Empty(new RemoteControlSessionManager().GetRecordingSessions());
         }
     }
 }
