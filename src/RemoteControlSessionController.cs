@@ -11,7 +11,7 @@ namespace Proxy.Mono.Master.CommonMaster
     /// </summary>
     public class RemoteControlSessionController
     {
-        public delegate void ConnectionClosedHandler(RemoteControlSessionInfo p0);
+        public delegate void ConnectionClosedHandler(RemoteControlSessionInfo sessionInfo);
 
         public event ConnectionClosedHandler ConnectionClosed;
 
@@ -64,9 +64,9 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private Proxy.Mono.Common.EvvorioClipboard.ClipboardMessageServer clipboardMsgServer;
 
-        public RemoteControlSessionController(RemoteControlSessionInfo e)
+        public RemoteControlSessionController(RemoteControlSessionInfo sessionInfo)
         {
-            sessionInfo = e;
+            this.sessionInfo = sessionInfo;
             _rcSession = null;
             _rcScreen = null;
             currentState = ConnectState.Idle;
@@ -399,23 +399,23 @@ namespace Proxy.Mono.Master.CommonMaster
         /// The argument holds the host's service feature bits: bit 4 enables blanking and bit 2
         /// enables input suppression. Only features the host reports are requested.
         /// </summary>
-        private void ApplyInitSettings(uint e)
+        private void ApplyInitSettings(uint serviceFeatures)
         {
-            if (((e & 4u) != 0))
+            if (((serviceFeatures & 4u) != 0))
             {
                 // Before the first connection, the general settings decide; after that, the user's
                 // last choice is carried across reconnects.
-                var Blank = haveFirstConnection ? this.lastBlankScreen : GeneralSettings.Instance.BlankHostScreen;
-                this._rcSession.RequestBlankHostScreen(Blank);
-                this._rcScreen.BlankHostScreen = Blank;
-                this.lastBlankScreen = Blank;
+                var blank = haveFirstConnection ? this.lastBlankScreen : GeneralSettings.Instance.BlankHostScreen;
+                this._rcSession.RequestBlankHostScreen(blank);
+                this._rcScreen.BlankHostScreen = blank;
+                this.lastBlankScreen = blank;
             }
-            if (((e & 2u) != 0))
+            if (((serviceFeatures & 2u) != 0))
             {
-                var Suppress = haveFirstConnection ? this.lastSuppressInput : GeneralSettings.Instance.SuppressHostConsoleInput;
-                this._rcSession.RequestSuppressHostConsoleInput(Suppress);
-                this._rcScreen.SuppressHostConsoleInput = Suppress;
-                this.lastSuppressInput = Suppress;
+                var suppress = haveFirstConnection ? this.lastSuppressInput : GeneralSettings.Instance.SuppressHostConsoleInput;
+                this._rcSession.RequestSuppressHostConsoleInput(suppress);
+                this._rcScreen.SuppressHostConsoleInput = suppress;
+                this.lastSuppressInput = suppress;
             }
         }
 
@@ -1160,20 +1160,20 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private delegate void ValidSessionDelegate(Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication p0);
+        private delegate void ValidSessionDelegate(Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session);
 
-        private delegate void ValidScreenDelegate(IRemoteControlScreenContainer p0);
+        private delegate void ValidScreenDelegate(IRemoteControlScreenContainer rcScreen);
 
         /// <summary>
         /// The field is copied to a local first, so a concurrent teardown that sets it to null
         /// cannot cause a null call partway through.
         /// </summary>
-        private void ExecIfValidSession(ValidSessionDelegate e)
+        private void ExecIfValidSession(ValidSessionDelegate action)
         {
             Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
             if ((session != null))
             {
-                e(session);
+                action(session);
             }
         }
 
@@ -1181,12 +1181,12 @@ namespace Proxy.Mono.Master.CommonMaster
         /// Uses the same local-copy rule for the screen, which is released when the container is
         /// deactivated.
         /// </summary>
-        private void ExecIfValidScreen(ValidScreenDelegate e)
+        private void ExecIfValidScreen(ValidScreenDelegate action)
         {
             IRemoteControlScreenContainer rcScreen = _rcScreen;
             if ((rcScreen != null))
             {
-                e(rcScreen);
+                action(rcScreen);
             }
         }
 
@@ -1194,13 +1194,13 @@ namespace Proxy.Mono.Master.CommonMaster
         /// Lists the error codes that must not trigger an automatic reconnect; every other code
         /// does.
         /// </summary>
-        private bool ErrorRequiresReconnect(int e)
+        private bool ErrorRequiresReconnect(int errorCode)
         {
-            if (e == -1073430499
-                || e == -1073430452
-                || e == -1978858746
-                || e == -1978858748
-                || e == -1978924748)
+            if (errorCode == -1073430499
+                || errorCode == -1073430452
+                || errorCode == -1978858746
+                || errorCode == -1978858748
+                || errorCode == -1978924748)
             {
                 return false;
             }
@@ -1211,12 +1211,12 @@ namespace Proxy.Mono.Master.CommonMaster
         /// Lists the error codes that turn off auto-reconnect for the rest of the session, until a
         /// later successful connect turns it back on.
         /// </summary>
-        private bool ErrorCancelsAutoreconnect(int e)
+        private bool ErrorCancelsAutoreconnect(int errorCode)
         {
-            if (e == -1073430496
-                || e == -1073430525
-                || e == -1073430518
-                || e == -1073430500)
+            if (errorCode == -1073430496
+                || errorCode == -1073430525
+                || errorCode == -1073430518
+                || errorCode == -1073430500)
             {
                 return true;
             }
