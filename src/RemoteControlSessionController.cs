@@ -356,9 +356,8 @@ namespace Proxy.Mono.Master.CommonMaster
                 else if (!haveFirstConnection)
                 {
                     this._rcSession.InitialVisualEffects = GeneralSettings.Instance.ManageVisualEffects ? Proxy.Mono.Common.Host.VisualEffectsFlags.All : 0;
-                    // The flags are cast to a number so that any non-zero set of flags counts as
-                    // managed.
-                    this.lastManageVisualEffects = (((uint)(int)this._rcSession.InitialVisualEffects) != 0);
+                    // Any non-zero set of flags counts as managed.
+                    this.lastManageVisualEffects = this._rcSession.InitialVisualEffects != 0;
                 }
                 else
                 {
@@ -457,10 +456,10 @@ namespace Proxy.Mono.Master.CommonMaster
         private void ConnectClipboard()
         {
             clipboardMsgServer = new Proxy.Mono.Common.EvvorioClipboard.ClipboardMessageServer(null);
-            ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).AutoStart = false;
+            clipboardMsgServer.AutoStart = false;
             clipboardMsgServer.AutoShareClipboard = GeneralSettings.Instance.EnableAutoShareClipboard;
-            ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).ConnectSucceeded += this.OnClipboardConnectSucceeded;
-            ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).Disconnected += this.OnClipboardDisconnected;
+            clipboardMsgServer.ConnectSucceeded += this.OnClipboardConnectSucceeded;
+            clipboardMsgServer.Disconnected += this.OnClipboardDisconnected;
             string username = sessionInfo.Username;
             string password = sessionInfo.Password;
             // Uses the same token-or-password choice as the main session connection.
@@ -469,7 +468,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 username = "[<Token>]";
                 password = sessionInfo.Token;
             }
-            ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).Connect(sessionInfo.GatewayProtocol, sessionInfo.GatewayPort, "cCL", sessionInfo.GatewayAddress, Proxy.Mono.Transport.EvvorioNetClient.Asf.ItemNameType.antManagedSystem, sessionInfo.ItemKey, username, password, Proxy.Mono.Transport.EvvorioNetClient.Asf.MediumType.amtDefaultMon, Proxy.Mono.Transport.EvvorioNetClient.Asf.MediumType.amtDefaultKeyboard, 4);
+            clipboardMsgServer.Connect(sessionInfo.GatewayProtocol, sessionInfo.GatewayPort, "cCL", sessionInfo.GatewayAddress, Proxy.Mono.Transport.EvvorioNetClient.Asf.ItemNameType.antManagedSystem, sessionInfo.ItemKey, username, password, Proxy.Mono.Transport.EvvorioNetClient.Asf.MediumType.amtDefaultMon, Proxy.Mono.Transport.EvvorioNetClient.Asf.MediumType.amtDefaultKeyboard, 4);
         }
 
         private void OnClipboardDisconnected(object sender, Proxy.Mono.Transport.EvvorioNetClient.DisconnectedEventArgs e)
@@ -486,9 +485,9 @@ namespace Proxy.Mono.Master.CommonMaster
         {
             if (clipboardMsgServer != null)
             {
-                ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).ConnectSucceeded -= this.OnClipboardConnectSucceeded;
-                ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).Disconnected -= this.OnClipboardDisconnected;
-                ((Proxy.Mono.Transport.MsgServer.MessageServer)clipboardMsgServer).Disconnect();
+                clipboardMsgServer.ConnectSucceeded -= this.OnClipboardConnectSucceeded;
+                clipboardMsgServer.Disconnected -= this.OnClipboardDisconnected;
+                clipboardMsgServer.Disconnect();
                 // The handler is detached above, so the disconnected state is applied by calling
                 // it directly with a fixed code.
                 this.OnClipboardDisconnected(this, new Proxy.Mono.Transport.EvvorioNetClient.DisconnectedEventArgs(-1978858746));
@@ -730,9 +729,9 @@ namespace Proxy.Mono.Master.CommonMaster
             // threads see either the full session or null.
             criticalSection.Lock(delegate ()
             {
-                Debug.Log.WriteInfo("OnSessionDisconnected", new object[0]);
+                Debug.Log.WriteInfo("OnSessionDisconnected");
                 UnregisterSessionEvents();
-                Debug.Log.WriteInfo("OnSessionDisconnected - events unregistered", new object[0]);
+                Debug.Log.WriteInfo("OnSessionDisconnected - events unregistered");
                 _rcSession = null;
                 sessionInfo.Status = RemoteControlSessionInfo.RemoteControlSessionStatus.Idle;
             });
@@ -810,7 +809,7 @@ namespace Proxy.Mono.Master.CommonMaster
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
-                Debug.Log.WriteInfo("OnSessionPlaybackProgress", new object[0]);
+                Debug.Log.WriteInfo("OnSessionPlaybackProgress");
                 // The position is rounded to the nearest whole unit, e.g. 12.6 becomes 13.
                 rcScreen.PlaybackPosition = (uint)Math.Round(e.Position);
             });
@@ -883,7 +882,7 @@ namespace Proxy.Mono.Master.CommonMaster
         {
             this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
-                rcScreen.VisualEffectsManaged = (((uint)(int)e.Flags) != 0);
+                rcScreen.VisualEffectsManaged = e.Flags != 0;
             });
         }
 

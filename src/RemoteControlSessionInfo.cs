@@ -431,9 +431,7 @@ namespace Proxy.Mono.Master.CommonMaster
         public override string ToString()
         {
             // Includes the username but not the password or token.
-            var retval = string.Format("{0} [{1}] @ {2}|{3}|{4} as {5}", itemKey, itemType.ToString(), gatewayAddress, gatewayProtocol, gatewayPort, username);
-
-            return retval;
+            return string.Format("{0} [{1}] @ {2}|{3}|{4} as {5}", itemKey, itemType.ToString(), gatewayAddress, gatewayProtocol, gatewayPort, username);
         }
 
         private void NotifyStatusChange()

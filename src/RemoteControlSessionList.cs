@@ -359,17 +359,15 @@ namespace Proxy.Mono.Master.CommonMaster
 
                             if (item.ContainsKey("lastConnectTime"))
                             {
-                                string time = item["lastConnectTime"];
                                 // Saved in RFC1123 ("r") format as UTC; DateTime.Parse reads it
                                 // back as local time.
-                                newItem.LastConnectTime = DateTime.Parse(time);
+                                newItem.LastConnectTime = DateTime.Parse(item["lastConnectTime"]);
                             }
 
 
                             if (item.ContainsKey("hostCaps"))
                             {
-                                string caps = item["hostCaps"];
-                                newItem.HostCaps = int.Parse(caps);
+                                newItem.HostCaps = int.Parse(item["hostCaps"]);
                             }
 
                             // Detect changes to the item
@@ -493,7 +491,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 dict["gatewayProtocol"] = sessionInfo.GatewayProtocol;
                 dict["gatewayAddress"] = sessionInfo.GatewayAddress;
                 dict["gatewayPort"] = string.Format("{0}", sessionInfo.GatewayPort);
-                dict["itemType"] = ((int)sessionInfo.ItemType == (int)RemoteControlSessionInfo.ItemTypeEnum.Host) ? "host" : "recording";
+                dict["itemType"] = (sessionInfo.ItemType == RemoteControlSessionInfo.ItemTypeEnum.Host) ? "host" : "recording";
                 dict["itemKey"] = sessionInfo.ItemKey;
                 dict["username"] = sessionInfo.Username;
                 dict["hostname"] = sessionInfo.Hostname;
