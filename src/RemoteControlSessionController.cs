@@ -109,9 +109,9 @@ namespace Proxy.Mono.Master.CommonMaster
                     // so that ConnectRemoteControlApplication takes the token path.
                     if ((sessionInfo.RequiresTokenauth || sessionInfo.Token != "") || sessionInfo.HadToken)
                     {
-                        if ((sessionInfo.Token == ""))
+                        if (sessionInfo.Token == "")
                         {
-                            sessionInfo.Token = ("[<thisisnotatoken>]");
+                            sessionInfo.Token = "[<thisisnotatoken>]";
                         }
                     }
                     else
@@ -122,13 +122,13 @@ namespace Proxy.Mono.Master.CommonMaster
                         {
                             string password;
                             rcScreen.PasswordStorage.LoadPassword(sessionInfo.GatewayAddress, sessionInfo.Username, out password);
-                            sessionInfo.Password = (password);
+                            sessionInfo.Password = password;
                         }
                         // An empty user name is replaced with a placeholder so that a non-empty
                         // value is always sent to the gateway.
-                        if ((sessionInfo.Username == ""))
+                        if (sessionInfo.Username == "")
                         {
-                            sessionInfo.Username = ("[<thisisnotauser>]");
+                            sessionInfo.Username = "[<thisisnotauser>]";
                         }
                     }
                     ConnectRemoteControlApplication();
@@ -145,7 +145,7 @@ namespace Proxy.Mono.Master.CommonMaster
         public void Suspend()
         {
             Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
-            if ((session != null))
+            if (session != null)
             {
                 // The flag makes the resulting Disconnected event show the reconnect screen,
                 // rather than an error or closing the view.
@@ -346,7 +346,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 this._rcScreen.PlaybackMode = false;
                 // View-only sessions start with visual effects unmanaged and with no blank-screen
                 // or input-suppression state shown.
-                if ((sessionInfo.ViewOnly))
+                if (sessionInfo.ViewOnly)
                 {
                     this._rcSession.InitialVisualEffects = 0;
                     this._rcScreen.VisualEffectsManaged = false;
@@ -375,18 +375,18 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnSessionHostPeerInfoAvailable(object sender, Proxy.Mono.Transport.EvvorioNetClient.PeerInfoEventArgs e)
         {
-            if ((sessionInfo.Peer == null))
+            if (sessionInfo.Peer == null)
             {
                 sessionInfo.Peer = new Proxy.Mono.Transport.EvvorioNetClient.PeerConnectionInfo();
             }
 
             sessionInfo.Peer.ProcessID = e.ProcessId.ToString();
             sessionInfo.Peer.WorkstationID = e.WorkstationId.ToString();
-            sessionInfo.Peer.DisplayName = (e.DisplayName);
-            sessionInfo.Peer.ProgramName = (e.ProgramName);
+            sessionInfo.Peer.DisplayName = e.DisplayName;
+            sessionInfo.Peer.ProgramName = e.ProgramName;
             sessionInfo.Peer.ProtocolVersion = (int)e.AsfProtocolVersion;
 
-            sessionInfo.Peer.Address = ((e.ConnectionInfo == null) || (e.ConnectionInfo.Address == null)) ? "" : (e.ConnectionInfo.Address.Name);
+            sessionInfo.Peer.Address = ((e.ConnectionInfo == null) || (e.ConnectionInfo.Address == null)) ? "" : e.ConnectionInfo.Address.Name;
             sessionInfo.Peer.AcceptedCertError = e.AcceptedCertError;
 
 
@@ -400,7 +400,7 @@ namespace Proxy.Mono.Master.CommonMaster
         /// </summary>
         private void ApplyInitSettings(uint serviceFeatures)
         {
-            if (((serviceFeatures & 4u) != 0))
+            if ((serviceFeatures & 4u) != 0)
             {
                 // Before the first connection, the general settings decide; after that, the user's
                 // last choice is carried across reconnects.
@@ -409,7 +409,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 this._rcScreen.BlankHostScreen = blank;
                 this.lastBlankScreen = blank;
             }
-            if (((serviceFeatures & 2u) != 0))
+            if ((serviceFeatures & 2u) != 0)
             {
                 var suppress = haveFirstConnection ? this.lastSuppressInput : GeneralSettings.Instance.SuppressHostConsoleInput;
                 this._rcSession.RequestSuppressHostConsoleInput(suppress);
@@ -426,14 +426,14 @@ namespace Proxy.Mono.Master.CommonMaster
                 {
                     // A token is never saved as a password. Credentials are saved only after the
                     // connection proves them valid.
-                    if ((this.saveCredentialsOnConnect && sessionInfo.Token == ""))
+                    if (this.saveCredentialsOnConnect && sessionInfo.Token == "")
                     {
                         rcScreen.PasswordStorage.SavePassword(sessionInfo.GatewayAddress, sessionInfo.Username, sessionInfo.Password);
                     }
                     currentState = ConnectState.Connected;
                     rcScreen.UpdateConnectState(ConnectState.Connected);
                     shouldAutoReconnect = true;
-                    if ((sessionInfo.ItemType == RemoteControlSessionInfo.ItemTypeEnum.Recording))
+                    if (sessionInfo.ItemType == RemoteControlSessionInfo.ItemTypeEnum.Recording)
                     {
                         // The recording length is divided by 1000, which suggests milliseconds
                         // converted to seconds, e.g. 90500 becomes 90 with the remainder dropped.
@@ -549,7 +549,7 @@ namespace Proxy.Mono.Master.CommonMaster
                     // The PIM dialog is shown only when the host supports token authentication,
                     // sign-on info is present, and a token was already in use; otherwise the user
                     // is asked for a user name and password.
-                    if ((e.SupportsTokenauth && e.PimSignonInfo != null && (sessionInfo!=null && !string.IsNullOrEmpty(sessionInfo.Token))))
+                    if (e.SupportsTokenauth && e.PimSignonInfo != null && (sessionInfo!=null && !string.IsNullOrEmpty(sessionInfo.Token)))
                     {
                         rcScreen.AskForPIMCredentials(e.PimSignonInfo);
                     }
@@ -574,7 +574,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
             catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT Exc)
             {
-                if ((ErrorCancelsAutoreconnect((int)Exc.ErrorCode)))
+                if (ErrorCancelsAutoreconnect((int)Exc.ErrorCode))
                 {
                     this.shouldAutoReconnect = false;
                 }
@@ -598,7 +598,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
             catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientException Exc)
             {
-                if ((ErrorCancelsAutoreconnect(Exc.HResult)))
+                if (ErrorCancelsAutoreconnect(Exc.HResult))
                 {
                     this.shouldAutoReconnect = false;
                 }
@@ -633,7 +633,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
             catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT Exc)
             {
-                if ((ErrorCancelsAutoreconnect((int)Exc.ErrorCode)))
+                if (ErrorCancelsAutoreconnect((int)Exc.ErrorCode))
                 {
                     this.shouldAutoReconnect = false;
                 }
@@ -667,7 +667,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
             catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientException Exc)
             {
-                if ((ErrorCancelsAutoreconnect(Exc.HResult)))
+                if (ErrorCancelsAutoreconnect(Exc.HResult))
                 {
                     this.shouldAutoReconnect = false;
                 }
@@ -710,9 +710,9 @@ namespace Proxy.Mono.Master.CommonMaster
             {
                 // A disconnect that follows a suspend, a clean close (code 0) or an error already
                 // handled in OnSessionGeneralFailureError is not treated as a new error here.
-                if ((!autoReconnectOnSuspend && e.ErrorCode != 0 && lastReceivedErrorCode == 0))
+                if (!autoReconnectOnSuspend && e.ErrorCode != 0 && lastReceivedErrorCode == 0)
                 {
-                    if ((ErrorRequiresReconnect(e.ErrorCode)))
+                    if (ErrorRequiresReconnect(e.ErrorCode))
                     {
                         autoReconnectOnDisconnect = true;
                         reconnectException = new Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT(e.ErrorCode, "");
@@ -738,22 +738,22 @@ namespace Proxy.Mono.Master.CommonMaster
             // While the container is still open, exactly one branch applies, in this order:
             // suspend, deferred error reconnect, then a clean close that closes the view. Once the
             // container is gone, only the owner is told the connection is done.
-            if ((containerActive))
+            if (containerActive)
             {
-                if ((autoReconnectOnSuspend))
+                if (autoReconnectOnSuspend)
                 {
                     autoReconnectOnSuspend = false;
                     // A suspended session shows the reconnect screen without starting the timer;
                     // the user must choose to reconnect immediately.
                     BeginAutoReconnect(new Exception("Session was suspended."), false);
                 }
-                else if ((autoReconnectOnDisconnect))
+                else if (autoReconnectOnDisconnect)
                 {
                     autoReconnectOnDisconnect = false;
                     BeginAutoReconnect(reconnectException);
                     reconnectException = null;
                 }
-                else if ((e.ErrorCode == 0))
+                else if (e.ErrorCode == 0)
                 {
                     ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
                     {
@@ -830,7 +830,7 @@ namespace Proxy.Mono.Master.CommonMaster
         {
             // The flag is cleared first so that a later seek made while paused does not resume
             // playback.
-            if ((resumeAfterSeek))
+            if (resumeAfterSeek)
             {
                 resumeAfterSeek = false;
                 _rcSession.Resume();
@@ -859,7 +859,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 rcScreen.HostServiceFeatures = e.ServiceFeatures;
                 // Initial settings are applied once per connection, and only after
                 // ConnectSucceeded, because the feature bits can arrive more than once.
-                if ((this.currentState == Proxy.Mono.Master.CommonMaster.ConnectState.Connected && !(this.initSettingsApplied)))
+                if (this.currentState == Proxy.Mono.Master.CommonMaster.ConnectState.Connected && !this.initSettingsApplied)
                 {
                     this.ApplyInitSettings(e.ServiceFeatures);
                     this.initSettingsApplied = true;
@@ -896,7 +896,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerCertificateWarningAcknowledged(bool ContinueAsTrusted)
         {
-            if ((ContinueAsTrusted))
+            if (ContinueAsTrusted)
             {
                 // Once accepted, the untrusted certificate stays allowed for every later
                 // connection made by this controller, including reconnects.
@@ -912,19 +912,19 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerCredentialsAcknowledged(bool Continue, string Username, string Password, bool SavePermanently)
         {
-            if ((Continue))
+            if (Continue)
             {
                 // A marker user name from the dialog means the password field holds a token.
-                if ((Username == "[<Token>]"))
+                if (Username == "[<Token>]")
                 {
-                    sessionInfo.Token = (Password);
+                    sessionInfo.Token = Password;
                     this.saveCredentialsOnConnect = SavePermanently;
                 }
                 else
                 {
-                    sessionInfo.Username = (Username);
-                    sessionInfo.Password = (Password);
-                    sessionInfo.Token = ("");
+                    sessionInfo.Username = Username;
+                    sessionInfo.Password = Password;
+                    sessionInfo.Token = "";
                     this.saveCredentialsOnConnect = SavePermanently;
 
                     // When the user declines saving, any password stored earlier for this gateway
@@ -964,7 +964,7 @@ namespace Proxy.Mono.Master.CommonMaster
             Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
             // With no live session there is no Disconnected event to wait for, so the owner is
             // notified straight away.
-            if ((session == null))
+            if (session == null)
             {
                 NotifyConnectionDone();
             }
@@ -1070,7 +1070,7 @@ namespace Proxy.Mono.Master.CommonMaster
             ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
             {
                 resumeAfterSeek = false;
-                if ((lastPlaybackState == Proxy.Mono.ClientSDK.EvvorioRC.PlaybackStateEnum.psPlaying))
+                if (lastPlaybackState == Proxy.Mono.ClientSDK.EvvorioRC.PlaybackStateEnum.psPlaying)
                 {
                     resumeAfterSeek = true;
                 }
@@ -1137,7 +1137,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void UnregisterSessionEvents()
         {
-            if ((this._rcSession != null))
+            if (this._rcSession != null)
             {
                 this._rcSession.ConnectSucceeded -= OnSessionConnectSucceeded;
                 this._rcSession.ConnectFailed -= OnSessionConnectFailed;
@@ -1170,7 +1170,7 @@ namespace Proxy.Mono.Master.CommonMaster
         private void ExecIfValidSession(ValidSessionDelegate action)
         {
             Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
-            if ((session != null))
+            if (session != null)
             {
                 action(session);
             }
@@ -1183,7 +1183,7 @@ namespace Proxy.Mono.Master.CommonMaster
         private void ExecIfValidScreen(ValidScreenDelegate action)
         {
             IRemoteControlScreenContainer rcScreen = _rcScreen;
-            if ((rcScreen != null))
+            if (rcScreen != null)
             {
                 action(rcScreen);
             }
