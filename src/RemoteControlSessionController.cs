@@ -2,6 +2,12 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
+
+using Proxy.Mono.ClientSDK.EvvorioRC;
+using Proxy.Mono.Common.EvvorioClipboard;
+using Proxy.Mono.Common.Host;
+using Proxy.Mono.Transport.EvvorioNetClient;
+using Proxy.Mono.Utility.EvvorioCom;
 namespace Proxy.Mono.Master.CommonMaster
 {
     /// <summary>
@@ -17,11 +23,11 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private bool clipboardConnected_ = false;
 
-        private Proxy.Mono.Utility.EvvorioCom.EvvorioCriticalSection criticalSection = new Proxy.Mono.Utility.EvvorioCom.EvvorioCriticalSection();
+        private EvvorioCriticalSection criticalSection = new EvvorioCriticalSection();
 
         private RemoteControlSessionInfo sessionInfo;
 
-        private Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication _rcSession = null;
+        private RemoteControlApplication _rcSession = null;
 
         private IRemoteControlScreenContainer _rcScreen = null;
 
@@ -29,7 +35,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private bool containerActive = false;
 
-        private Proxy.Mono.ClientSDK.EvvorioRC.PlaybackStateEnum lastPlaybackState = Proxy.Mono.ClientSDK.EvvorioRC.PlaybackStateEnum.psStopped;
+        private PlaybackStateEnum lastPlaybackState = PlaybackStateEnum.psStopped;
 
         private ConnectState currentState = ConnectState.Idle;
 
@@ -62,7 +68,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private CancellationTokenSource autoReconnectTaskCancellationTokenSource = null;
 
-        private Proxy.Mono.Common.EvvorioClipboard.ClipboardMessageServer clipboardMsgServer;
+        private ClipboardMessageServer clipboardMsgServer;
 
         public RemoteControlSessionController(RemoteControlSessionInfo sessionInfo)
         {
@@ -72,7 +78,7 @@ namespace Proxy.Mono.Master.CommonMaster
             currentState = ConnectState.Idle;
             allowUntrustedCertificate = false;
             containerActive = false;
-            lastPlaybackState = Proxy.Mono.ClientSDK.EvvorioRC.PlaybackStateEnum.psStopped;
+            lastPlaybackState = PlaybackStateEnum.psStopped;
             shouldAutoReconnect = false;
             haveFirstConnection = false;
             initSettingsApplied = false;
@@ -144,7 +150,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         public void Suspend()
         {
-            Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
+            RemoteControlApplication session = _rcSession;
             if (session != null)
             {
                 // The flag makes the resulting Disconnected event show the reconnect screen,
@@ -200,7 +206,7 @@ namespace Proxy.Mono.Master.CommonMaster
         private void OnRemoteControlScreenRequestBlankHostScreen(object sender, bool e)
         {
             Console.WriteLine("OnRemoteControlScreenRequestBlankHostScreen entered");
-            this.ExecIfValidSession((Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session) =>
+            this.ExecIfValidSession((RemoteControlApplication session) =>
             {
                 Console.WriteLine("OnRemoteControlScreenRequestBlankHostScreen requesting {0}", e);
                 session.RequestBlankHostScreen(e);
@@ -212,7 +218,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenRequestSuppressHostConsoleInput(object sender, bool e)
         {
-            this.ExecIfValidSession((Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session) =>
+            this.ExecIfValidSession((RemoteControlApplication session) =>
             {
                 session.RequestSuppressHostConsoleInput(e);
                 this.lastSuppressInput = e;
@@ -221,13 +227,13 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequestVisualEffects(object sender, bool e)
         {
-            this.ExecIfValidSession((Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session) =>
+            this.ExecIfValidSession((RemoteControlApplication session) =>
             {
                 // Flag value 0 means no effects are managed; true requests all of them.
-                Proxy.Mono.Common.Host.VisualEffectsFlags flags = 0;
+                VisualEffectsFlags flags = 0;
                 if (e)
                 {
-                    flags = Proxy.Mono.Common.Host.VisualEffectsFlags.All;
+                    flags = VisualEffectsFlags.All;
                 }
                 session.RequestDisableVisualEffects(flags, false);
                 this.lastManageVisualEffects = e;
@@ -236,7 +242,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequestInputControl(object sender, bool e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 if (e)
                 {
@@ -302,7 +308,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void ConnectRemoteControlApplication()
         {
-            this._rcSession = new Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication(_rcScreen.GenerateCryptography(), null);
+            this._rcSession = new RemoteControlApplication(_rcScreen.GenerateCryptography(), null);
             this._rcSession.Display = this._rcScreen.Display;
             this._rcSession.ConnectSucceeded += OnSessionConnectSucceeded;
             this._rcSession.ConnectFailed += OnSessionConnectFailed;
@@ -355,13 +361,13 @@ namespace Proxy.Mono.Master.CommonMaster
                 }
                 else if (!haveFirstConnection)
                 {
-                    this._rcSession.InitialVisualEffects = GeneralSettings.Instance.ManageVisualEffects ? Proxy.Mono.Common.Host.VisualEffectsFlags.All : 0;
+                    this._rcSession.InitialVisualEffects = GeneralSettings.Instance.ManageVisualEffects ? VisualEffectsFlags.All : 0;
                     // Any non-zero set of flags counts as managed.
                     this.lastManageVisualEffects = this._rcSession.InitialVisualEffects != 0;
                 }
                 else
                 {
-                    this._rcSession.InitialVisualEffects = this.lastManageVisualEffects ? Proxy.Mono.Common.Host.VisualEffectsFlags.All : 0;
+                    this._rcSession.InitialVisualEffects = this.lastManageVisualEffects ? VisualEffectsFlags.All : 0;
                 }
                 this._rcSession.ConnectToHostViaGateway(sessionInfo.GatewayProtocol, sessionInfo.GatewayAddress, sessionInfo.GatewayPort, sessionInfo.ItemKey, username, password);
             }
@@ -373,11 +379,11 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private void OnSessionHostPeerInfoAvailable(object sender, Proxy.Mono.Transport.EvvorioNetClient.PeerInfoEventArgs e)
+        private void OnSessionHostPeerInfoAvailable(object sender, PeerInfoEventArgs e)
         {
             if (sessionInfo.Peer == null)
             {
-                sessionInfo.Peer = new Proxy.Mono.Transport.EvvorioNetClient.PeerConnectionInfo();
+                sessionInfo.Peer = new PeerConnectionInfo();
             }
 
             sessionInfo.Peer.ProcessID = e.ProcessId.ToString();
@@ -418,7 +424,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private void OnSessionConnectSucceeded(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.ConnectedEventArgs e)
+        private void OnSessionConnectSucceeded(object sender, RemoteControlApplication.ConnectedEventArgs e)
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -455,7 +461,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void ConnectClipboard()
         {
-            clipboardMsgServer = new Proxy.Mono.Common.EvvorioClipboard.ClipboardMessageServer(null);
+            clipboardMsgServer = new ClipboardMessageServer(null);
             clipboardMsgServer.AutoStart = false;
             clipboardMsgServer.AutoShareClipboard = GeneralSettings.Instance.EnableAutoShareClipboard;
             clipboardMsgServer.ConnectSucceeded += this.OnClipboardConnectSucceeded;
@@ -468,10 +474,10 @@ namespace Proxy.Mono.Master.CommonMaster
                 username = "[<Token>]";
                 password = sessionInfo.Token;
             }
-            clipboardMsgServer.Connect(sessionInfo.GatewayProtocol, sessionInfo.GatewayPort, "cCL", sessionInfo.GatewayAddress, Proxy.Mono.Transport.EvvorioNetClient.Asf.ItemNameType.antManagedSystem, sessionInfo.ItemKey, username, password, Proxy.Mono.Transport.EvvorioNetClient.Asf.MediumType.amtDefaultMon, Proxy.Mono.Transport.EvvorioNetClient.Asf.MediumType.amtDefaultKeyboard, 4);
+            clipboardMsgServer.Connect(sessionInfo.GatewayProtocol, sessionInfo.GatewayPort, "cCL", sessionInfo.GatewayAddress, Asf.ItemNameType.antManagedSystem, sessionInfo.ItemKey, username, password, Asf.MediumType.amtDefaultMon, Asf.MediumType.amtDefaultKeyboard, 4);
         }
 
-        private void OnClipboardDisconnected(object sender, Proxy.Mono.Transport.EvvorioNetClient.DisconnectedEventArgs e)
+        private void OnClipboardDisconnected(object sender, DisconnectedEventArgs e)
         {
             clipboardConnected_ = false;
 
@@ -490,7 +496,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 clipboardMsgServer.Disconnect();
                 // The handler is detached above, so the disconnected state is applied by calling
                 // it directly with a fixed code.
-                this.OnClipboardDisconnected(this, new Proxy.Mono.Transport.EvvorioNetClient.DisconnectedEventArgs(-1978858746));
+                this.OnClipboardDisconnected(this, new DisconnectedEventArgs(-1978858746));
             }
 
             // Cleared even when the server was already null, so later clipboard requests see that
@@ -498,11 +504,11 @@ namespace Proxy.Mono.Master.CommonMaster
             clipboardMsgServer = null;
         }
 
-        private void OnClipboardConnectSucceeded(object sender, Proxy.Mono.Transport.EvvorioNetClient.ConnectedEventArgs e)
+        private void OnClipboardConnectSucceeded(object sender, ConnectedEventArgs e)
         {
             this.clipboardConnected_ = true;
 
-            this.ExecIfValidSession((Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session) =>
+            this.ExecIfValidSession((RemoteControlApplication session) =>
             {
                 // The clipboard is turned on only if this viewer already holds input control;
                 // OnSessionInputControlChanged keeps it in step after that.
@@ -518,7 +524,7 @@ namespace Proxy.Mono.Master.CommonMaster
             });
         }
 
-        private void OnSessionConnectFailed(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.ErrorEventArgs e)
+        private void OnSessionConnectFailed(object sender, RemoteControlApplication.ErrorEventArgs e)
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -538,7 +544,7 @@ namespace Proxy.Mono.Master.CommonMaster
                 // the more specific HRESULT type is caught before its base client exception type.
                 throw e.Exception;
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.CredentialsDeniedException)
+            catch (CredentialsDeniedException)
             {
 
                 ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
@@ -565,14 +571,14 @@ namespace Proxy.Mono.Master.CommonMaster
                     }
                 });
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.UntrustedCertificateException)
+            catch (UntrustedCertificateException)
             {
                 ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
                 {
                     rcScreen.CertificateWarning();
                 });
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT Exc)
+            catch (EvvorioNetClientExceptionHRESULT Exc)
             {
                 if (ErrorCancelsAutoreconnect((int)Exc.ErrorCode))
                 {
@@ -596,7 +602,7 @@ namespace Proxy.Mono.Master.CommonMaster
                     BeginAutoReconnect(Exc);
                 }
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientException Exc)
+            catch (EvvorioNetClientException Exc)
             {
                 if (ErrorCancelsAutoreconnect(Exc.HResult))
                 {
@@ -624,14 +630,14 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private void OnSessionGeneralFailureError(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.ErrorEventArgs e)
+        private void OnSessionGeneralFailureError(object sender, RemoteControlApplication.ErrorEventArgs e)
         {
             Debug.Log.WriteError("OnSessionGeneralFailureError: {0}", e.Exception.Message);
             try
             {
                 throw e.Exception;
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT Exc)
+            catch (EvvorioNetClientExceptionHRESULT Exc)
             {
                 if (ErrorCancelsAutoreconnect((int)Exc.ErrorCode))
                 {
@@ -657,7 +663,7 @@ namespace Proxy.Mono.Master.CommonMaster
                     reconnectException = Exc;
                 }
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.UnsupportedRecordingFormatError exc)
+            catch (UnsupportedRecordingFormatError exc)
             {
                 // An unsupported recording format is shown without reconnect handling.
                 ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
@@ -665,7 +671,7 @@ namespace Proxy.Mono.Master.CommonMaster
                     rcScreen.ShowError(exc, true);
                 });
             }
-            catch (Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientException Exc)
+            catch (EvvorioNetClientException Exc)
             {
                 if (ErrorCancelsAutoreconnect(Exc.HResult))
                 {
@@ -695,16 +701,16 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private void OnSessionConnectProgress(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.ConnectionProgressEventArgs e)
+        private void OnSessionConnectProgress(object sender, RemoteControlApplication.ConnectionProgressEventArgs e)
         {
             Debug.Log.WriteInfo("OnSessionConnectProgress: {0}", e.Progress.ToString());
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
-                rcScreen.ShowProgress(sessionInfo.GatewayDisplayString, "Connecting", Proxy.Mono.Transport.EvvorioNetClient.NetSessionMgrDef.ProgressStateStrings.ToString(e.Progress), true);
+                rcScreen.ShowProgress(sessionInfo.GatewayDisplayString, "Connecting", NetSessionMgrDef.ProgressStateStrings.ToString(e.Progress), true);
             });
         }
 
-        private void OnSessionDisconnected(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.DisconnectedEventArgs e)
+        private void OnSessionDisconnected(object sender, RemoteControlApplication.DisconnectedEventArgs e)
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -715,11 +721,11 @@ namespace Proxy.Mono.Master.CommonMaster
                     if (ErrorRequiresReconnect(e.ErrorCode))
                     {
                         autoReconnectOnDisconnect = true;
-                        reconnectException = new Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT(e.ErrorCode, "");
+                        reconnectException = new EvvorioNetClientExceptionHRESULT(e.ErrorCode, "");
                     }
                     else
                     {
-                        _rcScreen.ShowError(new Proxy.Mono.Transport.EvvorioNetClient.EvvorioNetClientExceptionHRESULT(e.ErrorCode, ""), true);
+                        _rcScreen.ShowError(new EvvorioNetClientExceptionHRESULT(e.ErrorCode, ""), true);
                     }
                 }
                 currentState = ConnectState.Idle;
@@ -772,7 +778,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnSessionInputControlChanged(object sender, EventArgs e)
         {
-            if (this.sessionInfo.ItemType != Proxy.Mono.Master.CommonMaster.RemoteControlSessionInfo.ItemTypeEnum.Recording)
+            if (this.sessionInfo.ItemType != RemoteControlSessionInfo.ItemTypeEnum.Recording)
             {
                 this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
                 {
@@ -797,7 +803,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private void OnSessionHostMessage(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.HostMessageEventArgs e)
+        private void OnSessionHostMessage(object sender, RemoteControlApplication.HostMessageEventArgs e)
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -805,7 +811,7 @@ namespace Proxy.Mono.Master.CommonMaster
             });
         }
 
-        private void OnSessionPlaybackProgress(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.PlaybackProgressEventArgs e)
+        private void OnSessionPlaybackProgress(object sender, RemoteControlApplication.PlaybackProgressEventArgs e)
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -815,7 +821,7 @@ namespace Proxy.Mono.Master.CommonMaster
             });
         }
 
-        private void OnSessionPlaybackStateChanged(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.PlaybackStateChangeEventArgs e)
+        private void OnSessionPlaybackStateChanged(object sender, RemoteControlApplication.PlaybackStateChangeEventArgs e)
         {
             ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -837,11 +843,11 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private void OnSessionTrialLicenseInformation(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.TrialLicenseInformationEventArgs e)
+        private void OnSessionTrialLicenseInformation(object sender, RemoteControlApplication.TrialLicenseInformationEventArgs e)
         {
         }
 
-        private void OnSessionBlankHostScreenChanged(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.BlankHostScreenChangedEventArgs e)
+        private void OnSessionBlankHostScreenChanged(object sender, RemoteControlApplication.BlankHostScreenChangedEventArgs e)
         {
             Console.WriteLine("OnSessionBlankHostScreenChanged entered");
             this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
@@ -852,14 +858,14 @@ namespace Proxy.Mono.Master.CommonMaster
             Console.WriteLine("OnSessionBlankHostScreenChanged done");
         }
 
-        private void OnSessionHostServiceFeaturesChanged(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.HostServiceFeaturesChangedEventArgs e)
+        private void OnSessionHostServiceFeaturesChanged(object sender, RemoteControlApplication.HostServiceFeaturesChangedEventArgs e)
         {
             this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
                 rcScreen.HostServiceFeatures = e.ServiceFeatures;
                 // Initial settings are applied once per connection, and only after
                 // ConnectSucceeded, because the feature bits can arrive more than once.
-                if (this.currentState == Proxy.Mono.Master.CommonMaster.ConnectState.Connected && !this.initSettingsApplied)
+                if (this.currentState == ConnectState.Connected && !this.initSettingsApplied)
                 {
                     this.ApplyInitSettings(e.ServiceFeatures);
                     this.initSettingsApplied = true;
@@ -870,7 +876,7 @@ namespace Proxy.Mono.Master.CommonMaster
             });
         }
 
-        private void OnSessionSuppressHostConsoleInputChanged(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.SuppressHostConsoleInputChangedEventArgs e)
+        private void OnSessionSuppressHostConsoleInputChanged(object sender, RemoteControlApplication.SuppressHostConsoleInputChangedEventArgs e)
         {
             this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -878,7 +884,7 @@ namespace Proxy.Mono.Master.CommonMaster
             });
         }
 
-        private void OnSessionManagedVisualEffectsChanged(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.ManagedVisualEffectsChangedEventArgs e)
+        private void OnSessionManagedVisualEffectsChanged(object sender, RemoteControlApplication.ManagedVisualEffectsChangedEventArgs e)
         {
             this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -886,7 +892,7 @@ namespace Proxy.Mono.Master.CommonMaster
             });
         }
 
-        private void OnSessionHostVersionAvailable(object sender, Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication.HostVersionAvailableEventArgs e)
+        private void OnSessionHostVersionAvailable(object sender, RemoteControlApplication.HostVersionAvailableEventArgs e)
         {
             this.ExecIfValidScreen(delegate (IRemoteControlScreenContainer rcScreen)
             {
@@ -961,7 +967,7 @@ namespace Proxy.Mono.Master.CommonMaster
             // reconnecting.
             autoReconnectOnDisconnect = false;
             autoReconnectOnSuspend = false;
-            Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
+            RemoteControlApplication session = _rcSession;
             // With no live session there is no Disconnected event to wait for, so the owner is
             // notified straight away.
             if (session == null)
@@ -1015,7 +1021,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequestPlay(object sender, EventArgs e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 session.Resume();
             });
@@ -1023,7 +1029,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequestPause(object sender, EventArgs e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 session.Pause();
             });
@@ -1031,7 +1037,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequestSlowSpeed(object sender, EventArgs e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 session.ChangePlaybackSpeed(0.5);
             });
@@ -1039,7 +1045,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequest1xSpeed(object sender, EventArgs e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 session.ChangePlaybackSpeed(1);
             });
@@ -1047,7 +1053,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequest2xSpeed(object sender, EventArgs e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 session.ChangePlaybackSpeed(2);
             });
@@ -1055,7 +1061,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void OnRemoteControlScreenContainerRequest4xSpeed(object sender, EventArgs e)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 session.ChangePlaybackSpeed(4);
             });
@@ -1067,10 +1073,10 @@ namespace Proxy.Mono.Master.CommonMaster
         /// </summary>
         private void OnRemoteControlScreenContainerRequestSeek(object sender, uint Position)
         {
-            ExecIfValidSession(delegate (Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session)
+            ExecIfValidSession(delegate (RemoteControlApplication session)
             {
                 resumeAfterSeek = false;
-                if (lastPlaybackState == Proxy.Mono.ClientSDK.EvvorioRC.PlaybackStateEnum.psPlaying)
+                if (lastPlaybackState == PlaybackStateEnum.psPlaying)
                 {
                     resumeAfterSeek = true;
                 }
@@ -1159,7 +1165,7 @@ namespace Proxy.Mono.Master.CommonMaster
             }
         }
 
-        private delegate void ValidSessionDelegate(Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session);
+        private delegate void ValidSessionDelegate(RemoteControlApplication session);
 
         private delegate void ValidScreenDelegate(IRemoteControlScreenContainer rcScreen);
 
@@ -1169,7 +1175,7 @@ namespace Proxy.Mono.Master.CommonMaster
         /// </summary>
         private void ExecIfValidSession(ValidSessionDelegate action)
         {
-            Proxy.Mono.ClientSDK.EvvorioRC.RemoteControlApplication session = _rcSession;
+            RemoteControlApplication session = _rcSession;
             if (session != null)
             {
                 action(session);

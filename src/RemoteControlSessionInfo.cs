@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
+using Proxy.Mono.Transport.EvvorioNetClient;
+
 
 namespace Proxy.Mono.Master.CommonMaster
 {
@@ -471,6 +473,6 @@ namespace Proxy.Mono.Master.CommonMaster
         private string supportedAuthMethods;
         private Dictionary<string, string> pimSignonInfo;
         //Add Transport Peer client info
-        public Proxy.Mono.Transport.EvvorioNetClient.PeerConnectionInfo Peer;
+        public PeerConnectionInfo Peer;
     }
 }
