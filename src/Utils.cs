@@ -10,7 +10,7 @@ namespace Proxy.Mono.Master.CommonMaster
     {
         /// <summary>
         /// Convert a query to dictionary, inserts all arguments into this into a dictionary with
-        /// the key being the argument ego. example:
+        /// the key being the argument name. example:
         /// wpi://gateway/abcdef/?key=value should produce:
         /// dictionary{"key"} = "value";
         /// Argument keys are fixed with lowercase.
