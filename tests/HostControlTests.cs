@@ -6,7 +6,7 @@ using Xunit;
 namespace Proxy.Mono.Master.CommonMaster.Tests
 {
     /// <summary>
-    /// Host controls, clipboard sharing and playback (J7, J8, J9).
+    /// Host controls, clipboard sharing and playback.
     /// </summary>
     public class HostControlTests : SessionTest
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Proxy.Mono.Master.CommonMaster.Tests
 {
     /// <summary>
-    /// The recent list (J12).
+    /// The recent list.
     /// </summary>
     public class RecentListTests : SessionTest
     {

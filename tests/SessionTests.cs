@@ -6,7 +6,7 @@ using Xunit;
 namespace Proxy.Mono.Master.CommonMaster.Tests
 {
     /// <summary>
-    /// Opening, signing in, errors, reconnects, host messages, closing and suspend (J1, J3 to J6, J10, J11, J13).
+    /// Opening, signing in, errors, reconnects, host messages, closing and suspend.
     /// </summary>
     public class SessionTests : SessionTest
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Proxy.Mono.Master.CommonMaster.Tests
 {
     /// <summary>
-    /// Web console URLs (J2) and the parsing rules beneath them.
+    /// Web console URLs and the parsing rules beneath them.
     /// </summary>
     public class UrlTests : SessionTest
     {
